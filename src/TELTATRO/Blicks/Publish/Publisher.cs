@@ -30,6 +30,7 @@ internal static class Publisher
         // A group must come from --group or the csproj.
         if (options.Group is null && ElementValue(project, "BlickGroup") is null)
             throw new PublishFailure("No --group and no <BlickGroup> in the csproj; the registry needs a group.");
+        string group = options.Group ?? ElementValue(project, "BlickGroup")!;
 
         using var registry = new RegistryAPI(options.RegistryURL, options.APIKey);
 
@@ -61,7 +62,7 @@ internal static class Publisher
                 string commitPackage = Pack(projectPath, commitVersion);
 
                 var commitStamp = new BlickProvenance(SourceHash: commitHash, Kind: SourceKind.Branch, Ref: branchRef, Commit: headSha, Repo: repo);
-                return Describe(await registry.Publish(packagePath: commitPackage, stamp: commitStamp, force: options.Force, asRelease: options.AsRelease), commitStamp);
+                return Describe(await registry.Publish(packagePath: commitPackage, stamp: commitStamp, force: options.Force, asRelease: options.AsRelease, group: group), commitStamp);
             }
             else
             {
@@ -94,7 +95,7 @@ internal static class Publisher
                 }
 
                 var stamp = new BlickProvenance(SourceHash: sourceHash, Kind: SourceKind.Snapshot, Ref: sourceRef, Commit: snapshotCommit, Repo: repo);
-                return Describe(await registry.Publish(packagePath: snapshotPackage, stamp: stamp, force: options.Force, asRelease: options.AsRelease), stamp);
+                return Describe(await registry.Publish(packagePath: snapshotPackage, stamp: stamp, force: options.Force, asRelease: options.AsRelease, group: group), stamp);
             }
         }
 
@@ -104,7 +105,7 @@ internal static class Publisher
         string scratchPackage = Pack(projectPath, scratchVersion);
 
         // Scratch: a local, unbranded build. No stamp, no test gate, and NOT promotable.
-        return Describe(await registry.Publish(packagePath: scratchPackage, stamp: null, force: options.Force, asRelease: false), stamp: null);
+        return Describe(await registry.Publish(packagePath: scratchPackage, stamp: null, force: options.Force, asRelease: false, group: group), stamp: null);
     }
 
     /// <summary>
