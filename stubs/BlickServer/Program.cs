@@ -29,11 +29,11 @@ app.MapPost("/blicks/{blickID}/versions/next", (string blickID, VersionChannel c
     {
         var blick = Get(blickID);
         string version;
-        if (channel == VersionChannel.Release) version = $"1.0.{blick.ReleaseCount++}";
+        if (channel == VersionChannel.Release) version = blick.LatestBare = $"1.0.{blick.ReleaseCount++}";
         else if (string.IsNullOrWhiteSpace(builder)) return Refuse("A scratch version needs a builder id.");
         else
         {
-            string prefix = $"{(blick.ReleaseCount == 0 ? "0.0.0" : $"1.0.{blick.ReleaseCount - 1}")}-scratch.{builder}";
+            string prefix = $"{blick.LatestBare}-scratch.{builder}";
             version = $"{prefix}.{blick.ScratchCounts[prefix] = blick.ScratchCounts.GetValueOrDefault(prefix) + 1}";
         }
         blick.Minted.Add(version);
@@ -90,6 +90,7 @@ record PublishRequest(byte[] Package, BlickProvenance? Stamp, bool Force, bool A
 sealed class Blick
 {
     public int ReleaseCount;
+    public string LatestBare = "0.0.0";
     public readonly Dictionary<string, int> ScratchCounts = [];
     public readonly HashSet<string> Minted = [];
     public readonly Dictionary<string, Published> Published = [];
