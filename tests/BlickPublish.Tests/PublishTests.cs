@@ -63,7 +63,7 @@ public class PublishTests(StandIn standIn) : IClassFixture<StandIn>
     }
 
     [Fact]
-    public void Candidate_from_a_snapshot_pushes_its_source_ref_and_a_failed_build_removes_it()
+    public void Candidate_from_a_snapshot_pushes_its_source_ref_and_a_failed_build_or_test_removes_it()
     {
         var repo = new SampleRepo();
         repo.Write("Hello.cs", "namespace Sample; public static class Hello { public static string Say() => \"uncommitted\"; }\n");
@@ -76,6 +76,10 @@ public class PublishTests(StandIn standIn) : IClassFixture<StandIn>
 
         repo.Write("Hello.cs", "this does not compile");
         Cli.AssertFails(Publish(repo, "--channel candidate"), "build");
+        // A failing test is a red gate too.
+        repo.Write($"{repo.BlickID}.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework><BlickGroup>demo</BlickGroup><IsPackable>true</IsPackable></PropertyGroup><ItemGroup><PackageReference Include=\"Microsoft.NET.Test.Sdk\" Version=\"18.0.1\" /><PackageReference Include=\"xunit\" Version=\"2.9.3\" /><PackageReference Include=\"xunit.runner.visualstudio\" Version=\"3.1.5\" /></ItemGroup></Project>");
+        repo.Write("Hello.cs", "public class HelloTests { [Xunit.Fact] public void Says_hi() => Xunit.Assert.Equal(\"hi\", \"bye\"); }\n");
+        Cli.AssertFails(Publish(repo, "--channel candidate"), "Failed HelloTests.Says_hi");
         Assert.Equal(sourceRef, Assert.Single(repo.Git("ls-remote origin refs/blick-sources/*").Split('\n')).Split('\t')[1]);
     }
 

@@ -169,9 +169,9 @@ internal static class Publisher
             // MSBuild Include paths use BACKSLASHES; Path/Uri do NOT normalise them — a Windows
             // '..\Backplane\…' sibling ref must fold to '../Backplane/…' before the inside-repo test.
             string referenced = Path.GetDirectoryName(Path.GetFullPath(Path.Combine(projectDirectory, include.Replace('\\', '/'))))!;
-            // This is a case-insensitive prefix test on normalized paths. References outside the
-            // repo root add nothing.
-            if (Normalize(referenced).StartsWith(repoRoot, StringComparison.OrdinalIgnoreCase))
+            // This is a case-insensitive prefix test on normalized paths, up to a separator so that a
+            // sibling such as /r-other is not inside /r. References outside the repo root add nothing.
+            if ((Normalize(referenced) + "/").StartsWith(repoRoot + "/", StringComparison.OrdinalIgnoreCase))
                 paths.Add(git.RelativePath(referenced));
         }
 
@@ -197,14 +197,15 @@ internal static class Publisher
     private static string Normalize(string path) => path.Replace('\\', '/').TrimEnd('/');
 
     /// <summary>
-    /// Release gate: the project is built in Release before the version is packed — a red build publishes
-    /// no bits.
+    /// Release gate: the project is built and tested in Release before the version is packed — a red build or
+    /// test publishes no bits.
     /// </summary>
     private static void BuildAndTest(string projectPath)
     {
         Log("Building + testing (release gate)…");
-        // A failing build throws ProcException, which aborts before pack.
+        // A failing build or test throws ProcException, which aborts before pack.
         Proc.Run("dotnet", $"build \"{projectPath}\" -c Release --nologo");
+        Proc.Run("dotnet", $"test \"{projectPath}\" -c Release --nologo --no-build");
     }
 
     /// <summary>Pack the project at the assigned version — the registry version becomes the package version.</summary>
