@@ -11,7 +11,7 @@ public class Program
     ///                                       (default) snapshots the working tree and pushes a hidden source
     ///                                       ref; --source commit stamps HEAD's branch commit (clean tree only).
     ///
-    /// Output (the TAKEAWAY — a local caller or pipeline binds the result robustly + machine-readably)
+    /// Output (a local caller or pipeline binds the result robustly + machine-readably)
     /// is a single final stdout line `BLICK_PUBLISH_RESULT=<json>`, built from the SDK's typed
     /// <see cref="TELTATRO.Blicks.Contracts.Registry.Protocol.PublishResult"/>. Human progress goes to stderr;
     /// a failure exits non-zero with a single `BLICK_PUBLISH_ERROR=<json>` line on stderr.
@@ -73,7 +73,7 @@ public class Program
             // channel.
             var result = await Publisher.Run(PublishArgs.Parse(args));
 
-            // Single final machine-readable line (provenance / takeaway). The typed result is the clean
+            // Single final machine-readable line (provenance). The typed result is the clean
             // contract; progress logging above never contains '_RESULT=', and Console line ordering is
             // deterministic, so a caller taking the LAST line is unambiguous.
             Console.WriteLine("BLICK_PUBLISH_RESULT=" + JsonSerializer.Serialize(result));
